@@ -124,15 +124,22 @@ namespace LicenseStatsAPI.Data
                 lock (connection)
                 {
                     connection.Open(); //open the connection
-                    SqlCeCommand command = new SqlCeCommand(query, connection);
-                    command.Parameters.AddRange(parameters);
-                    command.Prepare();
-                    SqlCeDataReader reader = command.ExecuteReader();
-                    results.Load(reader);
-
-                    reader.Close();
-                    command.Dispose();
-                    connection.Close();
+                    SqlCeCommand command = null;
+                    SqlCeDataReader reader = null;
+                    try
+                    {
+                        command = new SqlCeCommand(query, connection);
+                        command.Parameters.AddRange(parameters);
+                        command.Prepare();
+                        reader = command.ExecuteReader();
+                        results.Load(reader);
+                    }
+                    finally
+                    {
+                        reader?.Close();
+                        command?.Dispose();
+                        connection.Close();
+                    }
                 }
             }
             catch (Exception e)
