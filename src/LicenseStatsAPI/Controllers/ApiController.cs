@@ -393,11 +393,11 @@ namespace LicenseStatsAPI.Controllers
 
             // Get info from database.
             SqlCeParameter param = new SqlCeParameter("date", SqlDbType.DateTime) { Value = date };
-            Dictionary<string, int> DATA = GetAllCurrentLeasedCount(date);
+            Dictionary<string, int> data = GetAllCurrentLeasedCount(date);
 
             // sum up data.
             int sum = 0;
-            foreach (KeyValuePair<string, int> entry in DATA)
+            foreach (KeyValuePair<string, int> entry in data)
             {
                 sum += entry.Value;
             }
@@ -446,24 +446,24 @@ namespace LicenseStatsAPI.Controllers
                 "  WHERE TimeStamp <= @date " +
                 "  GROUP BY License " +
                 ");";
-            var RESPONSE = database.Query(query_text, new SqlCeParameter[] { param });
+            var response = database.Query(query_text, new SqlCeParameter[] { param });
 
             // Turn data into key-value pairs
-            Dictionary<string, int> DATA = new Dictionary<string, int>();
-            foreach (DataRow dr in RESPONSE.Rows)
+            Dictionary<string, int> data = new Dictionary<string, int>();
+            foreach (DataRow dr in response.Rows)
             {
                 string license = dr[0].ToString();
                 int leasedCount = (int)dr[1];
-                DATA[license] = leasedCount;
+                data[license] = leasedCount;
             }
 
             // if caching is available for this date range, store that
             if (use_cache)
             {
-                cache.Set(key, DATA);
+                cache.Set(key, data);
             }
 
-            return DATA;
+            return data;
         }
 
         [HttpPost("GetUserLeaseHistoryInRange")]
@@ -556,23 +556,23 @@ namespace LicenseStatsAPI.Controllers
                 ")" +
                 "AND (Action='Lease') " +
                 "ORDER BY Id";
-            var RESPONSE = database.Query(query_text, new SqlCeParameter[] { param });
+            var response = database.Query(query_text, new SqlCeParameter[] { param });
 
             // Parse into data structure.
-            List<UserInfo> DATA = new List<UserInfo>();
-            foreach (DataRow dr in RESPONSE.Rows)
+            List<UserInfo> data = new List<UserInfo>();
+            foreach (DataRow dr in response.Rows)
             {
-                DATA.Add(new UserInfo() { Name = dr[0].ToString(), ComputerName = dr[1].ToString(), LicenseType = dr[2].ToString() });
+                data.Add(new UserInfo() { Name = dr[0].ToString(), ComputerName = dr[1].ToString(), LicenseType = dr[2].ToString() });
             }
-            DATA.Sort((UserInfo a, UserInfo b) => a.Name.CompareTo(b.Name));
+            data.Sort((UserInfo a, UserInfo b) => a.Name.CompareTo(b.Name));
 
             // if caching is available for this date range, store that
             if (use_cache)
             {
-                cache.Set(key, DATA);
+                cache.Set(key, data);
             }
 
-            return DATA;
+            return data;
         }
 
         /// <summary>
@@ -599,21 +599,21 @@ namespace LicenseStatsAPI.Controllers
                     "  WHERE License != 'NA' " +
                     "  GROUP BY License " +
                     ") GROUP BY LicenseType;";
-                var RESPONSE = database.Query(query_text);
+                var response = database.Query(query_text);
 
                 // Parse into data structure.
-                Dictionary<string, int> DATA = new Dictionary<string, int>();
-                foreach (DataRow dr in RESPONSE.Rows)
+                Dictionary<string, int> data = new Dictionary<string, int>();
+                foreach (DataRow dr in response.Rows)
                 {
                     string license_type = dr[0].ToString();
                     int max_count = (int)dr[1];
-                    DATA[license_type] = max_count;
+                    data[license_type] = max_count;
                 }
 
                 // store the result in the cache
-                cache.Set(key, DATA);
+                cache.Set(key, data);
 
-                return DATA;
+                return data;
             }
         }
 
@@ -641,15 +641,15 @@ namespace LicenseStatsAPI.Controllers
                     " WHERE License != 'NA' " +
                     "  GROUP BY License " +
                     ");";
-                var RESPONSE = database.Query(query_text);
+                var response = database.Query(query_text);
 
                 // Parse into data structure.
-                int DATA = (int)RESPONSE.Rows[0][0];
+                int data = (int)response.Rows[0][0];
 
                 // store the result in the cache
-                cache.Set(key, DATA);
+                cache.Set(key, data);
 
-                return DATA;
+                return data;
             }
         }
 
