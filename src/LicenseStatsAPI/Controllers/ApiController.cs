@@ -392,7 +392,6 @@ namespace LicenseStatsAPI.Controllers
             }
 
             // Get info from database.
-            SqlCeParameter param = new SqlCeParameter("date", SqlDbType.DateTime) { Value = date };
             Dictionary<string, int> data = GetAllCurrentLeasedCount(date);
 
             // sum up data.
