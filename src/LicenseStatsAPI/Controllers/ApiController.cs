@@ -262,19 +262,12 @@ namespace LicenseStatsAPI.Controllers
             // save last item
             dic[current_date] = max_concurrent_leased;
 
-            // copy results into the returned dictionary
-            Dictionary<DateTime, int> dic_sorted_by_date = new Dictionary<DateTime, int>();
-            foreach(var item in dic)
-            {
-                dic_sorted_by_date[item.Key] = item.Value;
-            }
-
             if (use_cache)
             {
-                cache.Set(key, dic_sorted_by_date);
+                cache.Set(key, dic);
             }
 
-            return dic_sorted_by_date;
+            return dic;
         }
 
         /// <summary>
