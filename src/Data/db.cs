@@ -152,14 +152,14 @@ namespace LicenseStatsAPI.Data
 
         public DataTable Query(string query, params Tuple<string, object>[] parameters)
         {
-            List<SqlCeParameter> nParameters = new List<SqlCeParameter>();
+            List<SqlCeParameter> sqlParameters = new List<SqlCeParameter>();
             foreach (var parameter in parameters)
             {
-                SqlCeParameter nParameter = new SqlCeParameter(parameter.Item1, SqlDbType.NVarChar);
-                nParameter.Value = parameter.Item2;
-                nParameters.Add(nParameter);
+                SqlCeParameter sqlParameter = new SqlCeParameter(parameter.Item1, SqlDbType.NVarChar);
+                sqlParameter.Value = parameter.Item2;
+                sqlParameters.Add(sqlParameter);
             }
-            return Query(query, nParameters.ToArray());
+            return Query(query, sqlParameters.ToArray());
         }
 
         /// <summary>
